@@ -45,12 +45,12 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
         /// <summary>
         /// Streamtype to video codec mappings
         /// </summary>
-        public static int[,] STREAMTYPES_VIDEO = { {STREAMTYPE_VIDEO_H264, WOWZCodecInfo.CODEC_VIDEO_AVC1}, 
+        public static int[,] STREAMTYPES_VIDEO = { {STREAMTYPE_VIDEO_H264, IVHost.CODEC_VIDEO_H264}, 
                 {STREAMTYPE_VIDEO_MPEG2, 11}, {STREAMTYPE_VIDEO_MPEG4, 10} };
         /// <summary>
         /// Streamtype to audio codec mappings
         /// </summary>
-        public static int[,] STREAMTYPES_AUDIO = { {STREAMTYPE_AUDIO_AAC_1, WOWZCodecInfo.CODEC_AUDIO_AACLC}, {STREAMTYPE_AUDIO_AAC_2, WOWZCodecInfo.CODEC_AUDIO_AACLC}, {  STREAMTYPE_AUDIO_MP3_1, WOWZCodecInfo.CODEC_AUDIO_MP3 }, {  STREAMTYPE_AUDIO_MP3_2, WOWZCodecInfo.CODEC_AUDIO_MP3 } };
+        public static int[,] STREAMTYPES_AUDIO = { {STREAMTYPE_AUDIO_AAC_1, IVHost.CODEC_AUDIO_AAC}, {STREAMTYPE_AUDIO_AAC_2, IVHost.CODEC_AUDIO_AAC}, {  STREAMTYPE_AUDIO_MP3_1, IVHost.CODEC_AUDIO_MP3 }, {  STREAMTYPE_AUDIO_MP3_2, IVHost.CODEC_AUDIO_MP3 } };
 
         // Adding for DEBUGGING!!!!
         public static long debugTSOffset = 0;
@@ -209,12 +209,12 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			}
 			
 			audioWorkingPacket.setType(RTPPacket.TYPE_AUDIO);
-			audioWorkingPacket.setCodec(WOWZCodecInfo.CODEC_AUDIO_AACLC);
+			audioWorkingPacket.setCodec(IVHost.CODEC_AUDIO_AAC);
 			audioWorkingPacket.setFrameType(STREAMTYPE_AUDIO_AAC_1);
 			audioWorkingPacket.setDebugLog(debugLog);
 			
 			videoWorkingPacket.setType(RTPPacket.TYPE_VIDEO);
-			videoWorkingPacket.setCodec(WOWZCodecInfo.CODEC_VIDEO_AVC1);
+			videoWorkingPacket.setCodec(IVHost.CODEC_VIDEO_H264);
 			videoWorkingPacket.setDebugLog(debugLog);
 
 			// Not-aligned happens on some encoders.  Need to buffer partial
@@ -1692,7 +1692,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 
 						long tc = audioTC.get();
 
-						if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC) {
+						if (audioCodec == IVHost.CODEC_AUDIO_AAC) {
 							
 							int n = 0;
 							int m = 0;
@@ -1760,7 +1760,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 											
 											if (audioSendCodeConfig) {
 												
-												if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC) {
+												if (audioCodec == IVHost.CODEC_AUDIO_AAC) {
 
 													byte[] audioCodecConfig = audioRTPtrack.getCodecConfig();
 													
@@ -1808,7 +1808,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 								}
 							}
 						}
-						else if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_MP3) {
+						else if (audioCodec == IVHost.CODEC_AUDIO_MP3) {
 							OBDERELLoggerFactory.getLogger(null).warn("RTPDePacketizerMPEGTS.flushAudioBuffer: MP3 not supported");
 						}
 						
@@ -1832,14 +1832,14 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						
 						// Until the AAC config is known, aligned frames are held back so the
 						// decoder never gets audio before its config.
-						if (audioCodec != WOWZCodecInfo.CODEC_AUDIO_AACLC || audioRTPtrack.isCodecConfig()) {
+						if (audioCodec != IVHost.CODEC_AUDIO_AAC || audioRTPtrack.isCodecConfig()) {
 							audioFirstPacket = false;
 						}
 					}
 
 					if (audioSendCodeConfig) {
 						
-						if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC) {
+						if (audioCodec == IVHost.CODEC_AUDIO_AAC) {
 
 							byte[] audioCodecConfig = audioRTPtrack.getCodecConfig();
 							
@@ -1861,7 +1861,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 							long tc = audioTC.get();
 							int used = 0;
 							
-							if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC) {
+							if (audioCodec == IVHost.CODEC_AUDIO_AAC) {
 	
 								int start = audioBufferPos;
 								// Loops over the back-to-back ADTS frames in one PES. It stops on
@@ -1919,7 +1919,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 									}
 								}
 							}
-							else if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_MP3) {
+							else if (audioCodec == IVHost.CODEC_AUDIO_MP3) {
 								OBDERELLoggerFactory.getLogger(null).warn("RTPDePacketizerMPEGTS.flushAudioBuffer: MP3 not supported");
 							}
 						}
@@ -1979,7 +1979,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						offset = pts - dts;
 					}
 					
-					if (videoCodec == WOWZCodecInfo.CODEC_VIDEO_AVC1) {	// Fix H.264 packet sizes.
+					if (videoCodec == IVHost.CODEC_VIDEO_H264) {	// Fix H.264 packet sizes.
 						this.h264StarcodeToNALLength(videoWorkingPacket);
 					}
 					
@@ -1991,7 +1991,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						
 						switch (videoCodec) {
 						
-							case WOWZCodecInfo.CODEC_VIDEO_AVC1:
+							case IVHost.CODEC_VIDEO_H264:
 							
 								videoCodecConfig = videoRTPtrack.getCodecConfig();
 								
@@ -2033,7 +2033,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						videoWorkingPacket.setTimecode(timecode);
 						videoWorkingPacket.setTimeoffset(offset);
 
-                        if (videoCodec == WOWZCodecInfo.CODEC_VIDEO_AVC1 && adjustBFrameTimecodes) {
+                        if (videoCodec == IVHost.CODEC_VIDEO_H264 && adjustBFrameTimecodes) {
 
 							// Don't write timecodes out of order.
 							if (videoAdjustBFramePacket != null) {
@@ -2108,7 +2108,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			
 			audioBufferSize = packetLen;
 			audioBufferPos = 0;
-			audioBytesToSkip = (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC ? 7 : 0);
+			audioBytesToSkip = (audioCodec == IVHost.CODEC_AUDIO_AAC ? 7 : 0);
 			audioWorkingPacket.clearFragments();
 			// Audio is timed by DTS when present, otherwise by PTS. A PES with neither sets the
 			// clock to -1.
@@ -2192,7 +2192,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			// 
 			if (audioIsAligned) {
 				
-				if (audioCodec == WOWZCodecInfo.CODEC_AUDIO_AACLC) {
+				if (audioCodec == IVHost.CODEC_AUDIO_AAC) {
 					
 					bool doSignalCodec = false;
 					

@@ -8,8 +8,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 	/// </summary>
 	public class RTPPacket
 	{
-		private const int TYPE_AUDIO = 8;
-		private const int TYPE_VIDEO = 9;
+		public const int TYPE_AUDIO = 8;
+		public const int TYPE_VIDEO = 9;
 		private const int CODEC_AVC = 7;
 		private const int CODEC_AAC = 10;
 		private const int CODEC_UNKNOWN_MAX = 10;
