@@ -5,7 +5,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 	/// <summary>
 	/// Dictionary whose indexer gives the default value for a missing key instead of throwing.
 	/// </summary>
-	public class BrivavanDictionary<TKey, TValue> : Dictionary<TKey, TValue>
+	public class BrivavanDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IDictionary<TKey, TValue>
 	{
 		private TValue nullValue = default(TValue);
 
@@ -20,9 +20,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 		}
 
 		/// <summary>
-		/// This hides the base indexer rather than overriding it. Only access through a
-		/// BrivavanDictionary-typed reference gets the default on a miss; an IDictionary or
-		/// Dictionary reference still throws.
+		/// This hides the base indexer rather than overriding it. The class lists
+		/// IDictionary again, so a BrivavanDictionary or IDictionary reference gets the default on a
+		/// miss; only a Dictionary-typed reference still throws.
 		/// </summary>
 		public TValue this[TKey key]
 		{

@@ -649,7 +649,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			//
 			// Handle raw MPEGTS and MPEGTS/RTP
 			//
-			if ((bytes[offset] != TS_SYNCBYTE) && (len >=200) && (bytes[offset+RTPHEADERSIZE] == TS_SYNCBYTE)) {
+			if ((bytes[offset] != TS_SYNCBYTE) && (len >=200) && (bytes[offset+skipRTPExtensions(bytes, offset, len, RTPHEADERSIZE)] == TS_SYNCBYTE)) {
 		
 				// Strip RTP padding.
 				len = removeRTPPadding(bytes, offset, len);
@@ -1042,9 +1042,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 								pmtDatas.Remove(PID);
 							}
 							else if (!payloadUnitStartIndicator) {	// Middle segment.
-								// The dictionary indexer is read without a presence check, so a
-								// continuation with no stored holder depends on how this
-								// dictionary type behaves when the key is missing.
+								// The dictionary indexer is read without a presence check; a
+								// continuation with no stored holder gets null and is dropped.
 								PMTHolder pmtHolder = this.pmtDatas[PID]; // By Channel
 								Boolean doRemoveHolder = false;
 								

@@ -43,8 +43,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
         }
 
         /// <summary>
-        /// Throws KeyNotFoundException if the name was never added, assuming BrivavanDictionary
-        /// keeps the usual indexer rules.
+        /// Gives null if the name was never added, as BrivavanDictionary answers a missing key
+        /// with the default.
         /// </summary>
         public RTPTrack getTrack(string trackName)
         {

@@ -13,8 +13,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 		private int timescale = 90000;
 		private object streamLock = new object();
 		/// <summary>
-		/// Reads through IDictionary use the base indexer, so getTrackInfo throws on a missing key.
-		/// Add throws on a duplicate key.
+		/// Reads through IDictionary reach BrivavanDictionary's indexer, so getTrackInfo gives null
+		/// on a missing key. Add throws on a duplicate key.
 		/// </summary>
 		private IDictionary<string, string> trackInfos = new BrivavanDictionary<string, string>();
 		private byte[] codecConfig = null;

@@ -294,6 +294,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                 this.rtpStream.setFrameReceiver(this);
                 this.depacketizer = new RTPDePacketizerMPEGTS();
                 this.depacketizer.init(rtpContext, depacketizerItem);
+                this.depacketizer.startup(rtpTrack);
 
                 // Raised before the client is created; an exception from a handler is caught below
                 // and rethrown.
