@@ -5,6 +5,11 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Controls;
 using MediaStreamSrcBrivavanMulticast.Classes;
+using Xunit;
+
+// MediaStreamSourceMulticast keeps its worker's stop flag in a static, so sources must not play
+// side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MediaStreamSrcBrivavanMulticast.Tests
 {

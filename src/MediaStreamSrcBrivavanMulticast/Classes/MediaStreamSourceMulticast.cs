@@ -470,8 +470,9 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                         }
                     } while (_fs.Position < _fs.Length && !fswitch.Equals("vide"));
 
-                    // End of file ends the worker, including when the last record was not video.
-                    if (_fs.Position >= fileLength) return;
+                    // End of file ends the worker here only when the last record was not video; a
+                    // last video record is queued first.
+                    if (_fs.Position >= fileLength && !fswitch.Equals("vide")) return;
 
                     while (true)
                     {
@@ -488,6 +489,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                                 codecFrame.sampleTime = DateTime.Now;
                                 codecFrame.frameTimecode = timecode;
                                 codecFrame.frameType = frameType;
+                                codecFrame.mediaType = 9; // video
 
                                 videoBufferList.Enqueue(codecFrame);
 
