@@ -83,6 +83,76 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             Assert.Equal("3.1", H264Utils.levelIDCToString(31));
         }
 
+        [Fact]
+        public void StartCodesBecomeLengths()
+        {
+            RTPPacket longCodes = Packet("0000000109f0" + "00000001658884");
+            longCodes.h264StartCodesToLengths();
+            Assert.Equal("0000000209f0" + "00000003658884", Hex(longCodes.toArray()));
+
+            RTPPacket shortCodes = Packet("00000109f0" + "0000016588");
+            shortCodes.h264StartCodesToLengths();
+            Assert.Equal("0000000209f0" + "000000026588", Hex(shortCodes.toArray()));
+            Assert.Equal(12, shortCodes.getSize());
+
+            RTPPacket noCode = Packet("09f0000001");
+            noCode.h264StartCodesToLengths();
+            Assert.Equal("09f0000001", Hex(noCode.toArray()));
+        }
+
+        [Fact]
+        public void CodecConfigInfoFromLengthPrefixedUnits()
+        {
+            string sps = Hex(SampleData.NalUnit(7));
+            RTPPacket packet = Packet("0000000209f0" + "000000" + (sps.Length / 2).ToString("x2") + sps + "00000002" + "68ce" + "00000002" + "6588");
+
+            RTPPacketCodecConfigInfo info = packet.getH264CodecConfigInfo(null);
+            Assert.Equal(sps, Hex(info.sps));
+            Assert.Equal("68ce", Hex(Assert.Single(info.ppss)));
+
+            // A PPS alone takes the SPS of the track; without one there is no config.
+            RTPTrack track = new RTPTrack("video");
+            Assert.Null(Packet("0000000268ce").getH264CodecConfigInfo(track));
+            track.setStream(new RTPStream());
+            track.setCodecConfig(SampleData.Avcc());
+            Assert.Equal(sps, Hex(Packet("0000000268ce").getH264CodecConfigInfo(track).sps));
+        }
+
+        [Fact]
+        public void DecodeAudFindsKeyFrames()
+        {
+            RTPPacket packet = new RTPPacket();
+
+            Assert.True(packet.decodeAud(SampleData.Hex("09f0000001658884"), 0, 8).isKeyFrame);
+            // A non-IDR slice: slice_type 7 is an I slice, 5 a P slice.
+            Assert.True(packet.decodeAud(SampleData.Hex("09f000000141880000"), 0, 9).isKeyFrame);
+            Assert.False(packet.decodeAud(SampleData.Hex("09f0000001419a0000"), 0, 9).isKeyFrame);
+            RTPPacket.AudDecode config = packet.decodeAud(SampleData.Hex("09f00000016742c00b00000168ce"), 0, 14);
+            Assert.Equal("6742c00b", Hex(config.codecConfigInfo.sps));
+            Assert.Equal("68ce", Hex(config.codecConfigInfo.ppss[0]));
+        }
+
+        [Fact]
+        public void SpropParameterSets()
+        {
+            H264CodecConfigParts parts = new H264CodecConfigParts();
+            Assert.Equal("", parts.getSpropParameterSetsStr());
+            parts.addPPS(new byte[] { 0x68, 0xce });
+            Assert.Equal("aM4=", parts.toString());
+            parts.sps = new byte[] { 0x67, 0x42 };
+            parts.addPPS(new byte[] { 0x68 });
+            Assert.Equal("Z0I=,aM4=,aA==", parts.getSpropParameterSetsStr());
+        }
+
+        private static RTPPacket Packet(string hex)
+        {
+            RTPPacket packet = new RTPPacket();
+            byte[] bytes = SampleData.Hex(hex);
+            packet.addFragment(new RTPPacketFragment(bytes, 0, 2));
+            packet.addFragment(new RTPPacketFragment(bytes, 2, bytes.Length - 2));
+            return packet;
+        }
+
         private static string Hex(byte[] bytes)
         {
             return BufferUtils.encodeHexString(bytes);

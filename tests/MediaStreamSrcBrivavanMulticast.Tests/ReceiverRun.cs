@@ -20,7 +20,8 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
     public class ReceiverRun
     {
         /// <summary>
-        /// Frames of the sample that reach the player: all but the last of each stream.
+        /// Frames of the sample that reach the player: all but the last of each stream, and the
+        /// first audio frame when video comes first.
         /// </summary>
         public const int SampleFrames = 124 + 235;
 
@@ -77,13 +78,16 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
         }
 
         /// <summary>
-        /// The player's samples once it has count of them, or after ten seconds.
+        /// The player's samples once it has count of them and no more came for 200 ms, or after
+        /// ten seconds.
         /// </summary>
         public IList<MediaElement.ReceivedSample> WaitForSamples(int count = SampleFrames)
         {
-            for (int i = 0; i < 200 && player.Samples.Count < count; i++)
+            int last = -1;
+            for (int i = 0; i < 100 && (player.Samples.Count < count || player.Samples.Count != last); i++)
             {
-                Thread.Sleep(50);
+                last = player.Samples.Count;
+                Thread.Sleep(100);
             }
             return player.Samples;
         }
