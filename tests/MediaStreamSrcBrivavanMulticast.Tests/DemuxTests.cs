@@ -106,11 +106,7 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             // loss would hold video back until the next codec setup.
             byte[] bytes = SampleData.Bytes();
             int cut = Enumerable.Range(20, bytes.Length / SampleData.TS - 20).First(i => bytes[i * SampleData.TS + 1] == 0x01 && bytes[i * SampleData.TS + 2] == 0x00);
-            List<byte[]> datagrams = new List<byte[]>();
-            for (int i = 0; i < bytes.Length; i += 7 * SampleData.TS)
-            {
-                datagrams.Add(bytes.Skip(i).Take(7 * SampleData.TS).Where((b, n) => (i + n) / SampleData.TS != cut).ToArray());
-            }
+            List<byte[]> datagrams = SampleData.Datagrams(bytes.Where((b, n) => n / SampleData.TS != cut).ToArray());
 
             Demux(datagrams);
             Assert.Equal(124, videoFrames.Count);

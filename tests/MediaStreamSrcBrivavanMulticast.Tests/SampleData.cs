@@ -48,11 +48,12 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
         }
 
         /// <summary>
-        /// The file cut into datagrams of seven TS packets, as a sender would send it.
+        /// The file, or other TS bytes, cut into datagrams of seven TS packets, as a sender would
+        /// send it.
         /// </summary>
-        public static List<byte[]> Datagrams()
+        public static List<byte[]> Datagrams(byte[] bytes = null)
         {
-            byte[] bytes = Bytes();
+            bytes = bytes ?? Bytes();
             List<byte[]> datagrams = new List<byte[]>();
             for (int i = 0; i < bytes.Length; i += 7 * TS)
             {
