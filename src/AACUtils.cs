@@ -71,8 +71,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 
 
             // Stops 7 bytes short so decodeFrame never reads past len; i is relative to offset
-            // while len is compared against absolute positions below.
-            for (int i = 0; i < (len - AAC_HEADER_SIZE); i++)
+            // while len is an absolute position, so offset is taken off the bound.
+            for (int i = 0; i < (len - offset - AAC_HEADER_SIZE); i++)
             {
                 AACFrame frame = decodeFrame(buffer, i + offset);
                 if (frame != null)

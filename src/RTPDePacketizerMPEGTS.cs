@@ -1143,10 +1143,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 											System.Array.Copy(bytes, offset+cx+startoffset, pmtHolder.data, pmtHolder.offset, leftToRead); } catch (Exception e) { }
 										pmtHolder.offset += leftToRead;
 										
-										// Add throws if the key is already present. The exception
-										// is not caught here and would end the parsing of this
-										// datagram.
-										pmtDatas.Add(PID, pmtHolder);
+										// Replaces a holder left by a section whose last piece
+										// was lost.
+										pmtDatas[PID] = pmtHolder;
 									}
 									else {	// Read once.
 										this.parsePMT(rtpTrack, programNumber, bytes, offset+cx+startoffset, pmtLen);
@@ -1936,6 +1935,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 				}
 			}
 			catch (Exception e) {
+				if (logThrottle.doLog()) {
+                    OBDERELLoggerFactory.getLogger(null).error("RTPDePacketizerMPEGTS.flushAudioBuffer[" + rtpTrack.getTrackId() + "]: " + e.ToString());
+				}
 			}
 			
 			audioBufferSize = -1;

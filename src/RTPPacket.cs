@@ -623,7 +623,10 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 								// a length.
 								if (nalLen == sizeOrig - 4 && buf5[0] == 0 && buf5[1] == 0 && buf5[2] == 0 && buf5[3] == 1)
 								{
-									byte[] buf = toArray();
+									// A copy of size bytes: toArray may hand back a longer
+									// buffer that other packets share.
+									byte[] buf = new byte[sizeOrig];
+									Array.Copy(toArray(), buf, sizeOrig);
 									int nalUnitBeginOffset = -1;
 									for (int i = 4; i < buf.Length - 4; i++)
 									{

@@ -20,14 +20,13 @@ namespace MediaStreamSrcBrivavanMulticast.Model
         {
             lock (fragments)
             {
-                foreach (RTPPacketFragment frag in frags.fragments)
+                // Copies the other list's snapshot, taken under its lock, and sums the lengths of
+                // the fragments copied.
+                foreach (RTPPacketFragment frag in frags.getFragments())
                 {
                     fragments.Add(frag);
+                    sizeVal += frag.getLen();
                 }
-
-                // Adds the other list's locked total rather than summing the copied fragments, so
-                // the two lists must agree on each fragment's length.
-                sizeVal += frags.size();
             }
         }
 
@@ -142,35 +141,39 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 
         public byte[] toByteArray(bool copy)
         {
-            // Reads the list and total without the lock.
-            int numFrags = fragments.Count;
-
-            if (sizeVal <= 0 || numFrags <= 0)
-                return new byte[0];
-
-            // With copy false and one fragment covering its whole buffer, that buffer itself is
-            // returned, so changes to the result change the fragment.
-            if (!copy && numFrags == 1)
+            // Reads the list and total under the lock, so they agree while other threads add
+            // or remove.
+            lock (fragments)
             {
-                RTPPacketFragment frag = fragments[0];
-                if (frag.getOffset() == 0 && frag.getBuffer().Length == frag.getLen())
-                    return frag.getBuffer();
+                int numFrags = fragments.Count;
+
+                if (sizeVal <= 0 || numFrags <= 0)
+                    return new byte[0];
+
+                // With copy false and one fragment covering its whole buffer, that buffer itself is
+                // returned, so changes to the result change the fragment.
+                if (!copy && numFrags == 1)
+                {
+                    RTPPacketFragment frag = fragments[0];
+                    if (frag.getOffset() == 0 && frag.getBuffer().Length == frag.getLen())
+                        return frag.getBuffer();
+                }
+
+                byte[] buffer = new byte[sizeVal];
+
+                IEnumerator<RTPPacketFragment> iter = fragments.GetEnumerator();
+                int index = 0;
+                while (iter.MoveNext())
+                {
+                    RTPPacketFragment frag = (RTPPacketFragment)iter.Current;
+                    System.Array.Copy(frag.getBuffer(), frag.getOffset(), buffer, index, frag.getLen());
+                    // Fragments are packed back to back; for lengths 3 and 5 the second starts at
+                    // offset 3 of an 8-byte result.
+                    index += frag.getLen();
+                }
+
+                return buffer;
             }
-
-            byte[] buffer = new byte[sizeVal];
-
-            IEnumerator<RTPPacketFragment> iter = fragments.GetEnumerator();
-            int index = 0;
-            while (iter.MoveNext())
-            {
-                RTPPacketFragment frag = (RTPPacketFragment)iter.Current;
-                System.Array.Copy(frag.getBuffer(), frag.getOffset(), buffer, index, frag.getLen());
-                // Fragments are packed back to back; for lengths 3 and 5 the second starts at
-                // offset 3 of an 8-byte result.
-                index += frag.getLen();
-            }
-
-            return buffer;
         }
     }
 }

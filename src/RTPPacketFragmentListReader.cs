@@ -140,7 +140,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
             do
             {
                 int skip = numberBytes - skipped;
-                if (skip == 0)
+                // Past the last fragment there is nothing left to skip.
+                if (skip == 0 || buffer == null)
                 {
                     return;
                 }

@@ -25,19 +25,19 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 				}
 				else
 				{
-					// The upper bits are kept from the last value. A jump of more than 0xFFCE
-					// (65486) either way counts as a wrap forward or a late packet from before the
-					// wrap. Example: last 0x1FFFF, new 0x0002 gives 0x20002.
+					// The upper bits are kept from the last value. A jump of more than half the
+					// range (0x8000) either way counts as a wrap forward or a late packet from
+					// before the wrap. Example: last 0x1FFFF, new 0x0002 gives 0x20002.
 					long upperBits = lastSeq & 0x7FFFFFFFFFFF0000L;
 					long tmpSeq = upperBits + newSeq;
-					if ((lastSeq - tmpSeq) > 0xFFCE)
+					if ((lastSeq - tmpSeq) > 0x8000)
 					{
 						//rollover.
 						tmpSeq += 65536;
 					}
 					else
 					{
-						if ((tmpSeq - lastSeq) > 0xFFCE)
+						if ((tmpSeq - lastSeq) > 0x8000)
 						{
 							//late packet.
 							tmpSeq -= 65536;

@@ -221,9 +221,12 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 					}
 				}
 			}
-			// Runs outside the lock so the listener never runs while it is held; a null
-			// codecConfig throws here after the state has been cleared.
-			notifyCodecConfig(trackType, codecConfig, 0, codecConfig.Length);
+			// Runs outside the lock so the listener never runs while it is held; clearing with a
+			// null codecConfig notifies nobody.
+			if (codecConfig != null)
+			{
+				notifyCodecConfig(trackType, codecConfig, 0, codecConfig.Length);
+			}
 		}
 
 		public int getTrackType()

@@ -67,6 +67,8 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
 
             Assert.Equal(9, AACUtils.decodeFirstChunkAACP(buffer, 0, buffer.Length));
             Assert.Equal(0, AACUtils.decodeFirstChunkAACP(new byte[20], 0, 20));
+            // From offset 5, a sync word in the last three bytes is not read as a header past len.
+            Assert.Equal(5, AACUtils.decodeFirstChunkAACP(SampleData.Hex("0000000000000000000000000000000000fff150"), 5, 20));
         }
 
         [Fact]

@@ -129,5 +129,40 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             Assert.Equal(124, videoFrames.Count);
             Assert.Equal(236, audioFrames.Count);
         }
+
+        [Fact]
+        public void WriteUnwrapsAWrappedFrameWithinItsSize()
+        {
+            // One length-prefixed unit that holds two units behind start codes, at the start of a
+            // buffer that goes on past the packet.
+            byte[] bytes = SampleData.Hex("0000000c" + "0000000109f0" + "000000016588" + "ffffff");
+            RTPStream stream = new RTPStream();
+            RTPTrack track = new RTPTrack("video");
+            track.setStream(stream);
+            stream.setFrameReceiver(this);
+            RTPPacket packet = new RTPPacket();
+            packet.addFragment(new RTPPacketFragment(bytes, 0, 16));
+
+            packet.write(track, 40);
+
+            Assert.Equal("1@40:0000000209f0000000026588", Assert.Single(videoFrames));
+            Assert.Equal("0000000c0000000109f0000000016588ffffff", BufferUtils.encodeHexString(bytes));
+        }
+
+        [Fact]
+        public void PmtSectionStartedAgainBeforeItsEnd()
+        {
+            // A copy of the second PMT packet whose section is 1023 bytes long, twice, as if each
+            // lost its last pieces; then the whole PMT.
+            byte[] bytes = SampleData.Bytes();
+            int at = 15 * SampleData.TS;
+            byte[] pmt = SampleData.Slice(bytes, at, SampleData.TS);
+            pmt[6] = 0xb3;
+            pmt[7] = 0xff;
+            Demux(SampleData.Datagrams(bytes.Take(at).Concat(pmt).Concat(pmt).Concat(bytes.Skip(at)).ToArray()));
+
+            Assert.Equal(124, videoFrames.Count);
+            Assert.Equal(236, audioFrames.Count);
+        }
     }
 }

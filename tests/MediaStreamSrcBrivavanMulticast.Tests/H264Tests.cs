@@ -116,6 +116,8 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             track.setStream(new RTPStream());
             track.setCodecConfig(SampleData.Avcc());
             Assert.Equal(sps, Hex(Packet("0000000268ce").getH264CodecConfigInfo(track).sps));
+            track.setCodecConfig(null);
+            Assert.Null(Packet("0000000268ce").getH264CodecConfigInfo(track));
         }
 
         [Fact]
