@@ -25,7 +25,8 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             Assert.Equal("H264", video.MediaAttributes[MediaStreamAttributeKeys.VideoFourCC]);
             Assert.Equal("100", video.MediaAttributes[MediaStreamAttributeKeys.Width]);
             Assert.Equal("60", video.MediaAttributes[MediaStreamAttributeKeys.Height]);
-            Assert.Equal(BufferUtils.encodeHexString(SampleData.Avcc()), video.MediaAttributes[MediaStreamAttributeKeys.CodecPrivateData]);
+            Assert.Equal("00000001" + BufferUtils.encodeHexString(SampleData.NalUnit(7)) + "00000001" + BufferUtils.encodeHexString(SampleData.NalUnit(8)),
+                video.MediaAttributes[MediaStreamAttributeKeys.CodecPrivateData]);
             // WAVEFORMATEX: tag 0x00ff, 2 channels, 48000 Hz, then the 2-byte AAC config.
             string audio = run.player.Streams.Single(s => s.Type == MediaStreamType.Audio).MediaAttributes[MediaStreamAttributeKeys.CodecPrivateData];
             Assert.StartsWith("ff00020080bb0000", audio);

@@ -137,7 +137,9 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                     // they differ.
                     if (haveVideoConfig == false)
                     {
-                        H264CodecConfigInfo config = H264Utils.decodeAVCC(buffer);
+                        byte[] avcc = new byte[len];
+                        Array.Copy(buffer, offset, avcc, 0, len);
+                        H264CodecConfigInfo config = H264Utils.decodeAVCC(avcc);
                         // Frame size is set only when decoding succeeds; the codec info below can
                         // still be set without it.
                         if (config != null)
@@ -152,9 +154,8 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                             byte[] configBytes = H264Utils.configPartsToSmoothPrivateData(configs);
                             if (configBytes != null)
                             {
-                                // The hex string is built from the raw input bytes, not from
-                                // configBytes, which serves only as a success check.
-                                String codecInfo = BufferUtils.encodeHexString(buffer, offset, len);
+                                // The player takes the SPS and PPS behind start codes, as hex.
+                                String codecInfo = BufferUtils.encodeHexString(configBytes);
                                 streamSource.setVideoCodecInfo(codecInfo);
                             }
                         }
@@ -328,8 +329,8 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
         }
 
         /// <summary>
-        /// Sets running to false so the next readSocket disposes the clients. The stream, socket
-        /// and player are closed here only if playback had started, and each close ignores its own
+        /// Sets running to false and has readSocket dispose the clients. The stream, socket and
+        /// player are closed here only if playback had started, and each close ignores its own
         /// failure.
         /// </summary>
         public void stop()
@@ -381,6 +382,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
 
                 // Clearing the source makes onMediaFrame drop frames that are still on the way.
                 streamSource = null;
+                readSocket();
             }
         }
 
@@ -399,17 +401,25 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                     return;
                 }
 
-                if (clientAny != null)
+                try
                 {
-                    IPEndPoint endPt;
-                    bytesReceived = clientAny.EndReceiveFromGroup(result, out endPt);
-                }
+                    if (clientAny != null)
+                    {
+                        IPEndPoint endPt;
+                        bytesReceived = clientAny.EndReceiveFromGroup(result, out endPt);
+                    }
 
-                if (clientSingle != null)
+                    if (clientSingle != null)
+                    {
+                        int endPt;
+                        bytesReceived = clientSingle.EndReceiveFromSource(result, out endPt);
+                    }                    
+                }
+                catch (Exception)
                 {
-                    int endPt;
-                    bytesReceived = clientSingle.EndReceiveFromSource(result, out endPt);
-                }                    
+                    // A failed receive is skipped like a datagram that fails to parse, and the
+                    // next read is still queued.
+                }
 
                 if (bytesReceived > 0)
                 {                    
@@ -456,8 +466,8 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                     return;
                 }
 
-                // Stopping is finished here, on the receive path, by disposing both clients and
-                // clearing them so later callbacks return early.
+                // Stopping is finished here, from stop or the receive path, by disposing both
+                // clients and clearing them so later callbacks return early.
                 if (!running)
                 {
                     if (clientAny != null)
