@@ -7,8 +7,8 @@ using System.Windows.Controls;
 using MediaStreamSrcBrivavanMulticast.Classes;
 using Xunit;
 
-// MediaStreamSourceMulticast keeps its worker's stop flag in a static, so sources must not play
-// side by side.
+// The capture-file tests set HOME for the whole process, and the receiver tests time their waits,
+// so tests run one after another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MediaStreamSrcBrivavanMulticast.Tests

@@ -92,7 +92,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
         private BackgroundWorker _worker = new BackgroundWorker();
         public string _filepath = @"C:\videos\video1.avi";
 
-        static bool _done = true;
+        private volatile bool _done = true;
         private bool _flipped = true;
 
         /******************************** public methods ********************************/        
@@ -288,8 +288,11 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
 
         protected override void CloseMedia()
         {
-            videoBufferList.Clear();
-            audioBufferList.Clear();
+            lock (this)
+            {
+                videoBufferList.Clear();
+                audioBufferList.Clear();
+            }
         }
 
         public void closeStream()
@@ -302,8 +305,11 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
         public void flipped(bool val)
         {
             _flipped = val;
-            videoBufferList.Clear();
-            audioBufferList.Clear();
+            lock (this)
+            {
+                videoBufferList.Clear();
+                audioBufferList.Clear();
+            }
         }
 
         /******************************** private methods ********************************/
@@ -353,10 +359,13 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
             }
 
             // The first frame of either stream fixes the base, so both streams share one zero
-            // point.
-            if (timecodeOffset < 0L)
+            // point; the lock keeps a second stream from setting it again.
+            lock (this)
             {
-                timecodeOffset = actualTimecode;
+                if (timecodeOffset < 0L)
+                {
+                    timecodeOffset = actualTimecode;
+                }
             }
 
             actualTimecode = actualTimecode - timecodeOffset;
@@ -402,9 +411,9 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
 
                 string path = System.IO.Path.Combine(root, file);
 
-                // Throws inside the worker if the file is missing; the stream is closed only when
-                // the worker exits.
-                FileStream _fs = File.OpenRead(path);
+                // Throws inside the worker if the file is missing; the stream is closed on every
+                // way out of the worker.
+                using FileStream _fs = File.OpenRead(path);
                 long fileLength = _fs.Length;
 
                 byte[] timecodeBuffer = new byte[8];
@@ -437,12 +446,12 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                         _fs.Read(timecodeBuffer, 0, 4);
                         szData = BufferUtils.byteArrayToInt(timecodeBuffer, 0, 4, false);
 
-                        // Zero-size records carry no payload, so data stays null for them.
+                        // Zero-size records carry no payload, so data is empty for them.
+                        data = new byte[szData];
                         if (szData > 0)
                         {
                             Debug.WriteLine(fswitch + " - " + frameType + " - " + timecode + " - " + fileLength + " - " + szData);
 
-                            data = new byte[szData];
                             _fs.Read(data, 0, szData);
 
                             // Video payload gets the same length-to-start-code rewrite as
