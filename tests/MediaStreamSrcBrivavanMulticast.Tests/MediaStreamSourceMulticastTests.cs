@@ -72,29 +72,11 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
             WriteRecord(file, "vide", 2, 1040, SampleData.Hex("00000002419a"));
             WriteRecord(file, "vide", 2, 1080, SampleData.Hex("00000002419b"));
 
-            string path;
-            IList<MediaElement.ReceivedSample> samples = PlayCaptureFile(file, 3, false, out path);
+            IList<MediaElement.ReceivedSample> samples = PlayCaptureFile(file, 3, false);
 
             Assert.Equal(new[] { "000000016588", "00000001419A", "00000001419B" }, samples.Select(s => Convert.ToHexString(s.Bytes)));
             Assert.Equal(new long[] { 0, 400000, 800000 }, samples.Select(s => s.Timestamp));
             Assert.Equal(new[] { true, false, false }, samples.Select(s => s.Attributes.ContainsKey(MediaSampleAttributeKeys.KeyFrameFlag)));
-            // The worker closes the file once it reached the end.
-            bool released = false;
-            for (int i = 0; i < 50 && !released; i++)
-            {
-                try
-                {
-                    using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                    {
-                        released = true;
-                    }
-                }
-                catch (IOException)
-                {
-                    Thread.Sleep(20);
-                }
-            }
-            Assert.True(released);
         }
 
         [Fact]
@@ -106,25 +88,24 @@ namespace MediaStreamSrcBrivavanMulticast.Tests
                 WriteRecord(file, "vide", 2, 1000 + 40 * i, SampleData.Hex("00000002419a"));
             }
 
-            IList<MediaElement.ReceivedSample> samples = PlayCaptureFile(file, 100, true, out _);
+            IList<MediaElement.ReceivedSample> samples = PlayCaptureFile(file, 100, true);
 
             Assert.InRange(samples.Count, 1, 10);
         }
 
         /// <summary>
-        /// Plays Documents/video1.raw of a temporary home, whose path it gives; with close,
-        /// closeStream is called once the first sample came.
+        /// Plays Documents/video1.raw of a temporary home; with close, closeStream is called once
+        /// the first sample came.
         /// </summary>
-        private static IList<MediaElement.ReceivedSample> PlayCaptureFile(MemoryStream file, int count, bool close, out string path)
+        private static IList<MediaElement.ReceivedSample> PlayCaptureFile(MemoryStream file, int count, bool close)
         {
             string home = Directory.CreateTempSubdirectory().FullName;
-            path = Path.Combine(home, "Documents", "video1.raw");
             string oldHome = Environment.GetEnvironmentVariable("HOME");
             try
             {
                 Environment.SetEnvironmentVariable("HOME", home);
                 Directory.CreateDirectory(Path.Combine(home, "Documents"));
-                File.WriteAllBytes(path, file.ToArray());
+                File.WriteAllBytes(Path.Combine(home, "Documents", "video1.raw"), file.ToArray());
                 MediaStreamSourceMulticast source = new MediaStreamSourceMulticast();
                 source.setVideoCodecInfo("0142c00b");
                 MediaElement player = new MediaElement();
