@@ -149,9 +149,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model
             buffer[offset + 3] += (byte)(thisSize & 0x03);
             // Buffer fullness 0x7FF is written across bytes 5 and 6 (high 5 bits, then low 6 bits
             // shifted by 2).
-            int chkSum = 0x7FF;
-            buffer[offset + 5] += (byte)(chkSum >> 6);
-            buffer[offset + 6] = (byte)((chkSum << 2) & 0xFF);
+            int bufferFullness = 0x7FF;
+            buffer[offset + 5] += (byte)(bufferFullness >> 6);
+            buffer[offset + 6] = (byte)((bufferFullness << 2) & 0xFF);
             int rdb = frame.getRdb();
             // Low two bits hold the raw data block count taken from the frame.
             buffer[offset + 6] += (byte)(rdb & 0x03);

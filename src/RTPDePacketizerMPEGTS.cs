@@ -481,10 +481,10 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 
                     if (filterMatch) {	// By default, pick the first audio and video PIDs.
 
-                        int cc = streamTypeToAudioCodec(streamType);
-                        int cd = streamTypeToVideoCodec(streamType);
+                        int streamAudioCodec = streamTypeToAudioCodec(streamType);
+                        int streamVideoCodec = streamTypeToVideoCodec(streamType);
                     
-                        if (cc >= 0) {
+                        if (streamAudioCodec >= 0) {
                                 
                             bool addTrack = false;
                         
@@ -506,7 +506,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                             if (addTrack) {
                             
                                 if (programIDFilter >= 0 && audioPID >= 0 && audioPID != elementaryPID) {
-                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: SWITCH: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(cc) + ":" + streamType + " audioLanguage:" + audioLanguage);
+                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: SWITCH: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(streamAudioCodec) + ":" + streamType + " audioLanguage:" + audioLanguage);
 
                                     rtpTrack.getStream().setMPEGTSAudioPID(this.audioPID);
                                     this.audioPID = elementaryPID;
@@ -515,9 +515,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                                     
                                     pids.Add(stpid);
 
-                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(cc) + ":" + streamType + " audioLanguage:" + audioLanguage);
+                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(streamAudioCodec) + ":" + streamType + " audioLanguage:" + audioLanguage);
                                     
-                                    audioCodec = cc;
+                                    audioCodec = streamAudioCodec;
                                     
                                     rtpTrack.getStream().setMPEGTSAudioPID(this.audioPID);
                                     
@@ -548,11 +548,11 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                             }
                         
                             if (!pids.Contains(stpid)) {
-                                OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(cc) + ":" + streamType + " audioLanguage:" + audioLanguage);
+                                OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(streamAudioCodec) + ":" + streamType + " audioLanguage:" + audioLanguage);
                                 pids.Add(stpid);
                             }
 
-                        } else if (cd >= 0) {
+                        } else if (streamVideoCodec >= 0) {
                             
                             bool addTrack = false;
                             
@@ -571,17 +571,17 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                             if (addTrack) {
                             
                                 if (programIDFilter >= 0 && videoPID >= 0 && videoPID != elementaryPID) {
-                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: SWITCH: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(cd) + ":" + streamType);
+                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: SWITCH: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(streamVideoCodec) + ":" + streamType);
 
                                     rtpTrack.getStream().setMPEGTSVideoPID(this.videoPID);
                                     
                                     this.videoPID = elementaryPID;
                                 } else if (this.videoPID == -1) {
-                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(cd) + ":" + streamType);
+                                    OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(streamVideoCodec) + ":" + streamType);
                                     
                                     pids.Add(stpid);
                                     
-                                    videoCodec = cd;
+                                    videoCodec = streamVideoCodec;
                                     
                                     rtpTrack.getStream().setMPEGTSVideoPID(this.videoPID);
                                     
@@ -612,7 +612,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                             }
 
                             if (!pids.Contains(stpid)) {
-                                OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(cd) + ":" + streamType);                                
+                                OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(streamVideoCodec) + ":" + streamType);                                
                                 pids.Add(stpid);
                             }
                         }
@@ -1981,7 +1981,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 					}
 					
 					if (videoCodec == IVHost.CODEC_VIDEO_H264) {	// Fix H.264 packet sizes.
-						this.h264StarcodeToNALLength(videoWorkingPacket);
+						this.h264StartCodeToNALLength(videoWorkingPacket);
 					}
 					
 					// Video is held back until SPS/PPS are known. Frames before that are
@@ -2047,10 +2047,10 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 								if (timecode < allowedTimecode) {								
 									
 									long midpointTimecode = (timecode + lastAdjustBFrameTimecode) / 2;
-									long debugOffsetTimecode = allowedTimecode - midpointTimecode;
+									long offsetTimecode = allowedTimecode - midpointTimecode;
 									
 									videoAdjustBFramePacket.setTimecode(midpointTimecode); 	// Shift to an allowed forward in-between time
-									videoAdjustBFramePacket.setTimeoffset(debugOffsetTimecode); // Create new offset from that shift so decoding order is still linear.
+									videoAdjustBFramePacket.setTimeoffset(offsetTimecode); // Create new offset from that shift so decoding order is still linear.
 								}
 								
 								// Overwrite last pushed timecode so we don't overstep on the next frame.
@@ -2293,7 +2293,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 		/// frame becomes length-prefixed. A 3-byte code is first widened to 4 by copying the
 		/// fragment one byte longer.
 		/// </summary>
-		private void h264StarcodeToNALLength(RTPPacket rtpPacket) {
+		private void h264StartCodeToNALLength(RTPPacket rtpPacket) {
 			
 			int n = 0;
 			

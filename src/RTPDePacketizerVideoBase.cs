@@ -34,8 +34,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 					RTPPacketCodecConfigInfo configInfoH264 = packet.getH264CodecConfigInfo(rtpTrack);
 					if ((configInfoH264 != null)) {
 						byte[] profileLevelIdBytes = rtpTrack.getProfileLevelIdBytes();
-						byte[] acg0 = RTPUtils.formatH264CodecConfig(configInfoH264.sps, configInfoH264.ppss, profileLevelIdBytes);
-						rtpTrack.setCodecConfig(acg0);
+						byte[] codecConfig = RTPUtils.formatH264CodecConfig(configInfoH264.sps, configInfoH264.ppss, profileLevelIdBytes);
+						rtpTrack.setCodecConfig(codecConfig);
 						isConfigFunc = true;
 					}
 				}
@@ -56,16 +56,16 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						// with the same timecode.
 						if (isFirstPacket) {
 							if ((packet.getCodec() == H264_CODEC)) {
-								byte[] acg1 = this.getCodecConfig(rtpTrack);
+								byte[] codecConfig = this.getCodecConfig(rtpTrack);
 								if (debugLog) {
 									OBDERELLoggerFactory.getLogger(null).debug((("RTPDePacketizerVideoBase.sendPacket: writeCodecConfig\n" 
-													+ ((acg1 == null) 
+													+ ((codecConfig == null) 
 													? "null" 
-													: DebugUtils.formatBytes(acg1))) 
+													: DebugUtils.formatBytes(codecConfig))) 
 													+ ""));
 								}
-								if ((acg1 != null)) {
-									RTPUtils.writeCodecConfig(rtpTrack, ptimecode, acg1);
+								if ((codecConfig != null)) {
+									RTPUtils.writeCodecConfig(rtpTrack, ptimecode, codecConfig);
 								}
 							}
 							isFirstPacket = false;

@@ -899,20 +899,20 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 							}
 							if (debugLog && (codecConfigSet || codecConfigSend))
 							{
-								string ndebugLog = "RTPPacket.write: videoCodecConfig[set:" + codecConfigSet + " send:" + codecConfigSend + "]: " + DebugUtils.formatBytesShort(videoCodecConfig);
+								string debugLogStr = "RTPPacket.write: videoCodecConfig[set:" + codecConfigSet + " send:" + codecConfigSend + "]: " + DebugUtils.formatBytesShort(videoCodecConfig);
 								if (isRTPPacketDebug)
 								{
-									OBDERELLoggerFactory.getLogger(null).info(ndebugLog);
-									H264CodecConfigParts hH264CodecConfigParts = H264Utils.breakApartAVCC(videoCodecConfig, 0, videoCodecConfig.Length);
-									if (hH264CodecConfigParts != null)
+									OBDERELLoggerFactory.getLogger(null).info(debugLogStr);
+									H264CodecConfigParts h264CodecConfigParts = H264Utils.breakApartAVCC(videoCodecConfig, 0, videoCodecConfig.Length);
+									if (h264CodecConfigParts != null)
 									{
 										string h264CodecConfigPartsStr = "";
-										string profileLevelIdStr = hH264CodecConfigParts.getProfileLevelIdStr();
+										string profileLevelIdStr = h264CodecConfigParts.getProfileLevelIdStr();
 										if (profileLevelIdStr.Length > 0)
 										{
 											h264CodecConfigPartsStr += ";profile-level-id=" + profileLevelIdStr.ToUpper();
 										}
-										string sps64 = hH264CodecConfigParts.getSpropParameterSetsStr();
+										string sps64 = h264CodecConfigParts.getSpropParameterSetsStr();
 										if (sps64.Length > 0)
 										{
 											h264CodecConfigPartsStr += ";sprop-parameter-sets=" + sps64;
@@ -925,7 +925,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 								}
 								else
 								{
-									OBDERELLoggerFactory.getLogger(null).debug(ndebugLog);
+									OBDERELLoggerFactory.getLogger(null).debug(debugLogStr);
 								}
 							}
 							// Only the first config (when the track had none) is both stored and

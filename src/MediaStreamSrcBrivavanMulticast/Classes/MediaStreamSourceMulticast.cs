@@ -416,7 +416,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                 using FileStream _fs = File.OpenRead(path);
                 long fileLength = _fs.Length;
 
-                byte[] timecodeBuffer = new byte[8];
+                byte[] headerBuffer = new byte[8];
 
                 while (!_done)
                 {
@@ -426,37 +426,37 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                     int frameType = 0;
                     int szData = 0;
                     byte[] data = null;
-                    string fswitch = null;
+                    string fourcc = null;
 
                     // Skips non-video records until a video one is read or the file ends.
                     do
                     {
 
-                        _fs.Read(timecodeBuffer, 0, 4);
-                        fswitch = BufferUtils.byteArrayToString(timecodeBuffer, 0, 4);
-                        Debug.WriteLine("fourcc: " + fswitch);
+                        _fs.Read(headerBuffer, 0, 4);
+                        fourcc = BufferUtils.byteArrayToString(headerBuffer, 0, 4);
+                        Debug.WriteLine("fourcc: " + fourcc);
 
-                        _fs.Read(timecodeBuffer, 0, 4);
-                        frameType = BufferUtils.byteArrayToInt(timecodeBuffer, 0, 4, false);
+                        _fs.Read(headerBuffer, 0, 4);
+                        frameType = BufferUtils.byteArrayToInt(headerBuffer, 0, 4, false);
 
-                        _fs.Read(timecodeBuffer, 0, 8);
-                        timecode = BufferUtils.byteArrayToLong(timecodeBuffer, 0, 8, false);
-                        _fs.Read(timecodeBuffer, 0, 8);
-                        long ntpc = BufferUtils.byteArrayToLong(timecodeBuffer, 0, 8, false);
-                        _fs.Read(timecodeBuffer, 0, 4);
-                        szData = BufferUtils.byteArrayToInt(timecodeBuffer, 0, 4, false);
+                        _fs.Read(headerBuffer, 0, 8);
+                        timecode = BufferUtils.byteArrayToLong(headerBuffer, 0, 8, false);
+                        _fs.Read(headerBuffer, 0, 8);
+                        long ntpc = BufferUtils.byteArrayToLong(headerBuffer, 0, 8, false);
+                        _fs.Read(headerBuffer, 0, 4);
+                        szData = BufferUtils.byteArrayToInt(headerBuffer, 0, 4, false);
 
                         // Zero-size records carry no payload, so data is empty for them.
                         data = new byte[szData];
                         if (szData > 0)
                         {
-                            Debug.WriteLine(fswitch + " - " + frameType + " - " + timecode + " - " + fileLength + " - " + szData);
+                            Debug.WriteLine(fourcc + " - " + frameType + " - " + timecode + " - " + fileLength + " - " + szData);
 
                             _fs.Read(data, 0, szData);
 
                             // Video payload gets the same length-to-start-code rewrite as
                             // addVideoFrame.
-                            if (fswitch.Equals("vide"))
+                            if (fourcc.Equals("vide"))
                             {
                                 int ptr = 0;
 
@@ -477,11 +477,11 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                                 }
                             }
                         }
-                    } while (_fs.Position < _fs.Length && !fswitch.Equals("vide"));
+                    } while (_fs.Position < _fs.Length && !fourcc.Equals("vide"));
 
                     // End of file ends the worker here only when the last record was not video; a
                     // last video record is queued first.
-                    if (_fs.Position >= fileLength && !fswitch.Equals("vide")) return;
+                    if (_fs.Position >= fileLength && !fourcc.Equals("vide")) return;
 
                     while (true)
                     {
