@@ -131,8 +131,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 		{
 			var sb = new StringBuilder();
 			sb.Append("{H264CodecConfigInfo: ");
-			// The codec number is fixed at 7, the same value getCodec returns.
-			sb.Append("codec:" + FLVUtils.videoCodecToString(7) + ", ");
+			// The codec is fixed at H.264, the same value getCodec returns.
+			sb.Append("codec:" + FLVUtils.videoCodecToString(IVHost.CODEC_VIDEO_H264) + ", ");
 			sb.Append("profile:" + H264Utils.profileIDCToString(profileIDC) + ", ");
 			sb.Append("level:" + H264Utils.levelIDCToString(levelIDC) + ", ");
 			sb.Append("frameSize:" + width + "x" + height + ", ");
@@ -196,11 +196,11 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 		}
 
 		/// <summary>
-		/// Always 7 for this class, matching the number used in toString.
+		/// Always H.264 for this class, matching the codec used in toString.
 		/// </summary>
 		public int getCodec()
 		{
-			return 7;
+			return IVHost.CODEC_VIDEO_H264;
 		}
 	}
 }

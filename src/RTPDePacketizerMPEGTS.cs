@@ -46,7 +46,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
         /// Streamtype to video codec mappings
         /// </summary>
         public static int[,] STREAMTYPES_VIDEO = { {STREAMTYPE_VIDEO_H264, IVHost.CODEC_VIDEO_H264}, 
-                {STREAMTYPE_VIDEO_MPEG2, 11}, {STREAMTYPE_VIDEO_MPEG4, 10} };
+                {STREAMTYPE_VIDEO_MPEG2, IVHost.CODEC_VIDEO_MPEG2}, {STREAMTYPE_VIDEO_MPEG4, IVHost.CODEC_VIDEO_MPEG4} };
         /// <summary>
         /// Streamtype to audio codec mappings
         /// </summary>

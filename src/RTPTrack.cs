@@ -50,8 +50,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 
 		public int getCodec()
 		{
-			// Track type 8 selects the audio codec id; any other type uses the video one.
-			if (trackType == 8)
+			// The audio track type selects the audio codec id; any other type uses the video one.
+			if (trackType == RTPPacket.TYPE_AUDIO)
 			{
 				return getPublishAudioCodecId();
 			}

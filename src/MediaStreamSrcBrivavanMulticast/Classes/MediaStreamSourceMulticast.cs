@@ -12,8 +12,8 @@ using MediaStreamSrcBrivavanMulticast.Model;
 namespace MediaStreamSrcBrivavanMulticast.Classes
 { 
     /// <summary>
-    /// One buffered frame; mediaType 9 is video and 8 audio, matching the checks in
-    /// retrieveSampleThread.
+    /// One buffered frame; mediaType is IVHost.CONTENTTYPE_VIDEO or CONTENTTYPE_AUDIO, matching the
+    /// checks in retrieveSampleThread.
     /// </summary>
     public class Sample
     {
@@ -152,7 +152,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
             sample.sampleTime = DateTime.Now;
             sample.frameTimecode = timecode;
             sample.frameType = frameType;
-            sample.mediaType = 9; // video
+            sample.mediaType = IVHost.CONTENTTYPE_VIDEO;
 
             // Queues are shared with the player's sample threads, so every access goes through
             // this lock.
@@ -177,7 +177,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
             sample.sampleTime = DateTime.Now;
             sample.frameTimecode = timecode;
             sample.frameType = 0;
-            sample.mediaType = 8; // audio
+            sample.mediaType = IVHost.CONTENTTYPE_AUDIO;
 
             lock (this)
             {
@@ -370,17 +370,17 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
 
             actualTimecode = actualTimecode - timecodeOffset;
 
-            if (dequeuedSample.mediaType == 9)
+            if (dequeuedSample.mediaType == IVHost.CONTENTTYPE_VIDEO)
             {
                 lastVideoTimecode = actualTimecode;
             }
 
             Dictionary<MediaSampleAttributeKeys, string> frameAttr = emptyDictionary;
 
-            // Only video gets frame attributes; frameType 1 marks a keyframe.
-            if (dequeuedSample.mediaType == 9)
+            // Only video gets frame attributes; FLV_KFRAME marks a keyframe.
+            if (dequeuedSample.mediaType == IVHost.CONTENTTYPE_VIDEO)
             {
-                if (dequeuedSample.frameType == 1)
+                if (dequeuedSample.frameType == FLVUtils.FLV_KFRAME)
                 {
                     frameAttr = this.keyFrameAttributes;
                 }
@@ -498,7 +498,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                                 codecFrame.sampleTime = DateTime.Now;
                                 codecFrame.frameTimecode = timecode;
                                 codecFrame.frameType = frameType;
-                                codecFrame.mediaType = 9; // video
+                                codecFrame.mediaType = IVHost.CONTENTTYPE_VIDEO;
 
                                 videoBufferList.Enqueue(codecFrame);
 
