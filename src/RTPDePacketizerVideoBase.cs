@@ -39,8 +39,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 						isConfigFunc = true;
 					}
 				}
-				if (((syncReady == false) 
-							&& (syncReady == false))) {
+				if ((syncReady == false)) {
 					this.checkRTCPMissingWarning();
 				}
 				// H.264 packets are dropped until a codec configuration is known, so no frame is
