@@ -187,7 +187,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 
                     channelIndex = buffer[offset + 2] & 0x01;
                     channelIndex = channelIndex << 2;
-                    channelIndex += (byte)((buffer[offset + 3] >> 6) & 0x03);
+                    channelIndex += ((buffer[offset + 3] >> 6) & 0x03);
 
                     if (channelIndex >= 0 && channelIndex < AAC_CHANNELS.Length)
                     {
@@ -429,9 +429,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
             }
 
 
-            AACFrame aacFrame = null;
-
-            aacFrame = new AACFrame();
+            AACFrame aacFrame = new AACFrame();
             aacFrame.setProfileObjectType(objType);
             aacFrame.setChannelIndex(channelCfg);
             aacFrame.setChannels(channels);
@@ -453,7 +451,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
             int offsetPtr = 0;
             // WAVEFORMATEX.wFormatTag
             waveFormatEx[offsetPtr] = 0xFF;
-            waveFormatEx[offsetPtr + 1] = (byte)0;
+            waveFormatEx[offsetPtr + 1] = 0;
             offsetPtr += 2;
 
             // WAVEFORMATEX.nChannels

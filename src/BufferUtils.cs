@@ -161,11 +161,11 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 				}
 				if (isReverse == true)
 				{
-					retValue |= (int)(b[offset + count - (index + 1)] & 0xff);
+					retValue |= (b[offset + count - (index + 1)] & 0xff);
 				}
 				else
 				{
-					retValue |= (int)(b[offset + index] & 0xff);
+					retValue |= (b[offset + index] & 0xff);
 				}
 			}
 			return retValue;
@@ -325,7 +325,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 			for (int i = 0; i < Math.Min(size, 8); i++)
 			{
 				int index = (size - i) - 1;
-				buffer[offset + index] = (byte)(value & (0xffL)); ;
+				buffer[offset + index] = (byte)(value & (0xffL));
 				value >>= 8;
 			}
 		}
@@ -335,7 +335,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 			for (int i = 0; i < Math.Min(size, 8); i++)
 			{
 				int index = isReverse == true ? i : (size - (i + 1));
-				buffer[offset + index] = (byte)(value & (0xffL)); ;
+				buffer[offset + index] = (byte)(value & (0xffL));
 				value >>= 8;
 			}
 		}

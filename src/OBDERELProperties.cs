@@ -37,7 +37,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
             var val = (String)properties[name];
             if (val == null)
                 val = defaultVal;
-            return (String)val;
+            return val;
         }
 
         public bool getPropertyBoolean(String name, bool defaultVal)

@@ -362,8 +362,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			try {
 				int cx = 0;
 
-				int patlen = len;
-				for (int n=0; n<patlen / 4; n++) {
+				for (int n=0; n<len / 4; n++) {
 
 					int programNumber = BufferUtils.byteArrayToInt(bytes, offset + cx, 2);
 					cx += 2;
@@ -470,13 +469,10 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                 
                     bool filterMatch = (this.programIDFilter < 0) || (this.programIDFilter == programNumber);
                     
-                    int stpn = programNumber;
-                    int stpid = elementaryPID;
-
-                    if (!programids.Contains(stpn)) {
+                    if (!programids.Contains(programNumber)) {
                         OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: " 
                             + (filterMatch ? "IMPORT" : "INGORE") + ": programID[prg:0x" + string.Format("{0:X}",programNumber) + ",filter:" + (this.programIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.programIDFilter) : "none") + "]");
-                            programids.Add(stpn);
+                            programids.Add(programNumber);
                     }
 
                     if (filterMatch) {	// By default, pick the first audio and video PIDs.
@@ -513,7 +509,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                                     
                                 } else if (audioPID == -1) {
                                     
-                                    pids.Add(stpid);
+                                    pids.Add(elementaryPID);
 
                                     OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(streamAudioCodec) + ":" + streamType + " audioLanguage:" + audioLanguage);
                                     
@@ -547,9 +543,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                                 }
                             }
                         
-                            if (!pids.Contains(stpid)) {
+                            if (!pids.Contains(elementaryPID)) {
                                 OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: audioPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID)  + ",filter:" + (this.audioPIDFilter >= 0 ? "pid=0x" + string.Format("{0:X}",this.audioPIDFilter) : this.audioLanguageFilter != null ? "lang=" + this.audioLanguageFilter : "none") + "]: streamType:" + FLVUtils.audioCodecToString(streamAudioCodec) + ":" + streamType + " audioLanguage:" + audioLanguage);
-                                pids.Add(stpid);
+                                pids.Add(elementaryPID);
                             }
 
                         } else if (streamVideoCodec >= 0) {
@@ -579,7 +575,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                                 } else if (this.videoPID == -1) {
                                     OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: IMPORT: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(streamVideoCodec) + ":" + streamType);
                                     
-                                    pids.Add(stpid);
+                                    pids.Add(elementaryPID);
                                     
                                     videoCodec = streamVideoCodec;
                                     
@@ -611,16 +607,16 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                                 }
                             }
 
-                            if (!pids.Contains(stpid)) {
+                            if (!pids.Contains(elementaryPID)) {
                                 OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: videoPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:" + (this.videoPIDFilter >= 0 ? "0x" + string.Format("{0:X}",this.videoPIDFilter) : "none") + "]: streamType:" + FLVUtils.videoCodecToString(streamVideoCodec) + ":" + streamType);                                
-                                pids.Add(stpid);
+                                pids.Add(elementaryPID);
                             }
                         }
                         else if (scte35ProcessingEnable && (streamType == 0x86)) {
                             
-                            if (!pids.Contains(stpid)) {
+                            if (!pids.Contains(elementaryPID)) {
                                 OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: scte35PID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:none]: streamType:" + streamType);                   
-                                pids.Add(stpid);
+                                pids.Add(elementaryPID);
                             }
 
                             if (scte35PID == -1) {
@@ -628,9 +624,9 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
                             }
                         }
                         else {
-                            if (!pids.Contains(stpid)) {
+                            if (!pids.Contains(elementaryPID)) {
                                 OBDERELLoggerFactory.getLogger(null).info("RTPDePacketizerMPEGTS.handleRTPPacket: INGORE: unkwnPID[prg:0x" + string.Format("{0:X}",programNumber) + ",pid:0x" + string.Format("{0:X}",elementaryPID) + ",filter:none]: streamType:" + streamType);                                    
-                                pids.Add(stpid);                                                            
+                                pids.Add(elementaryPID);                                                            
                             }
                         }
                     }
@@ -2098,7 +2094,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			videoNALSizeFragment = null;
 			videoInNALUnit = false;
 			videoNALSize = 0;
-			((ICollection<TempChunk>)videoTempChunks).Clear();	// Should be 0 length anyway.
+			videoTempChunks.Clear();	// Should be 0 length anyway.
 			videoTempChunkLen = 0;
 			
 			videoNextContinuityCounter = -1;
@@ -2149,7 +2145,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			videoNALSizeFragment = null;
 			videoInNALUnit = false;
 			videoNALSize = 0;
-			((ICollection<TempChunk>)videoTempChunks).Clear();	// Should be 0 length anyway.
+			videoTempChunks.Clear();	// Should be 0 length anyway.
 			videoTempChunkLen = 0;
 		}
 		
@@ -2159,7 +2155,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 				if (audioNextContinuityCounter >= 0) {
 					// Expects the counter to go up by one each packet, mod 16. Any mismatch marks
 					// the unit bad until the next flush. A value of -1 skips this check.
-					if ((audioNextContinuityCounter % ((int)0xf+1)) != continuityCounter) {
+					if ((audioNextContinuityCounter % (0xf+1)) != continuityCounter) {
 						audioContinuityCounterGood = false;
 					}
 					audioNextContinuityCounter++;
@@ -2410,7 +2406,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model {
 			
 			if (continuityCounter >= 0) {
 				if (videoNextContinuityCounter >= 0) {
-					if ((videoNextContinuityCounter % ((int)0xf+1)) != continuityCounter) {
+					if ((videoNextContinuityCounter % (0xf+1)) != continuityCounter) {
 						videoContinuityCounterGood = false;
 					}
 					videoNextContinuityCounter++;

@@ -965,8 +965,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 				}
 				else if (type == TYPE_AUDIO)
 				{
-					int j = codec;
-					if (j == CODEC_AAC)
+					if (codec == CODEC_AAC)
 					{
 						// AAC carries one extra header byte
 						bufHead = new byte[2];

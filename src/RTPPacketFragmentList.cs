@@ -165,7 +165,7 @@ namespace MediaStreamSrcBrivavanMulticast.Model
                 int index = 0;
                 while (iter.MoveNext())
                 {
-                    RTPPacketFragment frag = (RTPPacketFragment)iter.Current;
+                    RTPPacketFragment frag = iter.Current;
                     System.Array.Copy(frag.getBuffer(), frag.getOffset(), buffer, index, frag.getLen());
                     // Fragments are packed back to back; for lengths 3 and 5 the second starts at
                     // offset 3 of an 8-byte result.

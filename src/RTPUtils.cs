@@ -48,8 +48,8 @@ namespace MediaStreamSrcBrivavanMulticast.Model
 				buffer[2] = sps[2];
 				buffer[3] = sps[3];
 			}
-			buffer[4] = (byte)(0xFF);
-			buffer[5] = (byte)(0xE1);
+			buffer[4] = 0xFF;
+			buffer[5] = 0xE1;
 			buffer[6] = (byte)((sps.Length >> 8) & 0xFF);
 			buffer[7] = (byte)(sps.Length & 0xFF);
 			Array.Copy(sps, 0, buffer, 8, sps.Length);

@@ -328,7 +328,6 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                     if (bufferList.Count > 0)
                     {
                         dequeuedSample = bufferList.Dequeue();
-                        int i = bufferList.Count;
                     }
                 }
 
@@ -390,7 +389,7 @@ namespace MediaStreamSrcBrivavanMulticast.Classes
                 }
             }
 
-            MediaStreamSample mss = new MediaStreamSample(mediaDesc, new MemoryStream(dequeuedSample.sampleBuffer), 0, (long)dequeuedSample.sampleBuffer.Length, actualTimecode, frameAttr);
+            MediaStreamSample mss = new MediaStreamSample(mediaDesc, new MemoryStream(dequeuedSample.sampleBuffer), 0, dequeuedSample.sampleBuffer.Length, actualTimecode, frameAttr);
            
             ReportGetSampleCompleted(mss);
         }
